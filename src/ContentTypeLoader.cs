@@ -29,6 +29,42 @@ namespace IxteMex.Optimizely.Search
             Options = new ContentTypeLoaderOptions<T>();
         }
 
+        /// <summary>
+        /// Null when no language version was loaded; otherwise the summary's identity and, when
+        /// OutputIncludeProperties is set, each non-null property of each language suffixed with
+        /// that language's name (Title_en, Title_sv), then passed to AfterContentLoad.
+        /// </summary>
+        public Dictionary<string, object> LoadContent(ContentSummary contentSummary, IContentLoader contentLoader, IEnumerable<CultureInfo> supportedLanguages)
+        {
+            var items = LoadContentAllLangs(contentSummary, contentLoader, supportedLanguages);
+
+            if (items.Count == 0) return null;
+
+            var output = new Dictionary<string, object>
+            {
+                { "IdGuid", contentSummary.IdGuid },
+                { "ContentTypeName", contentSummary.ContentTypeName },
+                { "Deleted", contentSummary.Deleted }
+            };
+
+            if (Options.OutputIncludeProperties)
+            {
+                foreach (var item in items)
+                {
+                    foreach (var property in item.Value.Property)
+                    {
+                        var pair = property.ToBasicKeyValuePair("_" + item.Key);
+
+                        if (pair.HasValue) output[pair.Value.Key] = pair.Value.Value;
+                    }
+                }
+            }
+
+            Options.AfterContentLoad(items, output);
+
+            return output;
+        }
+
         private Dictionary<string, T> LoadContentAllLangs(ContentSummary contentSummary, IContentLoader contentLoader, IEnumerable<CultureInfo> supportedLangs)
         {
 

@@ -67,7 +67,7 @@ namespace IxteMex.Optimizely.Search.Models
 
             try
             {
-                _ = options.Language.DistinctSupportedCultures();
+                _ = options.Language.DistinctSupportedCultures().ToList();
             }
             catch (CultureNotFoundException ex)
             {

@@ -29,7 +29,7 @@ namespace IxteMex.Optimizely.Search.Services
 
             var options = optionsMonitor.CurrentValue;
 
-            _httpClient.BaseAddress = new Uri($"{options.IngestionApiUrl}/publish/v1/ledger/{options.LedgerId}");
+            _httpClient.BaseAddress = new Uri($"{options.IngestionApiUrl}/publish/v1/ledger/{options.LedgerId}/");
             _httpClient.DefaultRequestHeaders.Add("SubscriptionId", options.SubscriptionId.ToString());
             _httpClient.DefaultRequestHeaders.Add("ApiKey", options.ServerApiKey.ToString());
             _httpClient.DefaultRequestHeaders.Add("User-Agent", "IxteMexBasicEventProvider");

@@ -68,9 +68,11 @@ namespace IxteMex.Optimizely.Search.Services
                 // caught with the same result.
                 if (paramValues.Length == 2)
                 {
+                    var offset = int.Parse(paramValues[0]);
+                    var limit = int.Parse(paramValues[1]);
+                    result.Offset = offset;
+                    result.Limit = limit;
                     result.Success = true;
-                    result.Offset = int.Parse(paramValues[0]);
-                    result.Limit = int.Parse(paramValues[1]);
                 }
 
                 return result;

@@ -1,0 +1,56 @@
+/*
+ * Stand-in for the CMS's event system (not available here): the event message, the base class of
+ * event providers and their registration. The host hands each message to every registered
+ * EventProvider, as the CMS does when content changes.
+ */
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using EPiServer.Events.Providers;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace EPiServer.Events
+{
+    public class EventMessage
+    {
+        public object Parameter { get; set; }
+    }
+
+    public static class EventProviderServiceCollectionExtensions
+    {
+        /// <summary>
+        /// Registers T as an EventProvider singleton built from the container, handing it an
+        /// ILogger for T, which a constructor taking a plain ILogger can't get from the container.
+        /// </summary>
+        public static IServiceCollection AddEventProvider<T>(this IServiceCollection services) where T : EventProvider
+        {
+            return services.AddSingleton<EventProvider>(serviceProvider =>
+                ActivatorUtilities.CreateInstance<T>(serviceProvider, serviceProvider.GetRequiredService<ILogger<T>>()));
+        }
+    }
+}
+
+namespace EPiServer.Events.Providers
+{
+    public abstract class EventProvider
+    {
+        public string Name { get; set; }
+
+        public virtual void SendMessage(EventMessage message)
+        {
+        }
+
+        public virtual Task SendMessageAsync(EventMessage message, CancellationToken cancellationToken) => Task.CompletedTask;
+    }
+}
+
+namespace EPiServer.Logging
+{
+    /// <summary>
+    /// The CMS's logging namespace, imported by the library; nothing in it is called.
+    /// </summary>
+    internal static class LoggingNamespace
+    {
+    }
+}
