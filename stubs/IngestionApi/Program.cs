@@ -7,7 +7,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Text.Json;
-using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
