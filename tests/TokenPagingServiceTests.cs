@@ -35,7 +35,7 @@ namespace Tests
             Assert.Equal(40, parsed.Offset);
             Assert.Equal(20, parsed.Limit);
 
-            foreach (var bad in new[] { Token("abc:20"), Token("40"), "not base64!" })
+            foreach (var bad in new[] { Token("abc:20"), Token("99999999999:20"), Token("40"), "not base64!" })
             {
                 var result = _service.ParseToken(bad);
                 Assert.False(result.Success);

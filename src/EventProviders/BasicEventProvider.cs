@@ -21,7 +21,7 @@ namespace IxteMex.Optimizely.Search.EventProviders
         private readonly ILogger _logger;
 
         public BasicEventProvider(IContentLoader contentLoader, IOptionsMonitor<ModuleOptions> optionsMonitor,
-            ICmsContentDataStore cmsContentDataStore, IPublishService publishService, ILogger logger)
+            ICmsContentDataStore cmsContentDataStore, IPublishService publishService, ILogger<BasicEventProvider> logger)
         {
             Name = "IxteMexBasicEventProvider";
 

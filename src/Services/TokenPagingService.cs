@@ -64,8 +64,8 @@ namespace IxteMex.Optimizely.Search.Services
                 var paramValues = pagingParams.Split(':');
 
                 // Anything other than exactly two parts leaves Success false, with Offset and
-                // Limit at 0. Invalid Base64 or non-numeric parts raise FormatException, which is
-                // caught with the same result.
+                // Limit at 0. Invalid Base64, non-numeric parts or numbers outside the int range
+                // raise FormatException or OverflowException, which are caught with the same result.
                 if (paramValues.Length == 2)
                 {
                     var offset = int.Parse(paramValues[0]);
@@ -77,7 +77,7 @@ namespace IxteMex.Optimizely.Search.Services
 
                 return result;
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
             {
                 return result;
             }

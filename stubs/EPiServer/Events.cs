@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using EPiServer.Events.Providers;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 
 namespace EPiServer.Events
 {
@@ -20,13 +19,11 @@ namespace EPiServer.Events
     public static class EventProviderServiceCollectionExtensions
     {
         /// <summary>
-        /// Registers T as an EventProvider singleton built from the container, handing it an
-        /// ILogger for T, which a constructor taking a plain ILogger can't get from the container.
+        /// Registers T as an EventProvider singleton built from the container.
         /// </summary>
         public static IServiceCollection AddEventProvider<T>(this IServiceCollection services) where T : EventProvider
         {
-            return services.AddSingleton<EventProvider>(serviceProvider =>
-                ActivatorUtilities.CreateInstance<T>(serviceProvider, serviceProvider.GetRequiredService<ILogger<T>>()));
+            return services.AddSingleton<EventProvider, T>();
         }
     }
 }
