@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading.Tasks;
-using IxteMex.Optimizely.Search.Extensions;
 using IxteMex.Optimizely.Search.Interfaces;
 using IxteMex.Optimizely.Search.Models;
 using EPiServer;

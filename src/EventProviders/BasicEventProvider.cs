@@ -1,10 +1,8 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using IxteMex.Optimizely.Search.Extensions;
 using IxteMex.Optimizely.Search.Interfaces;
 using IxteMex.Optimizely.Search.Models;
-using IxteMex.Optimizely.Search.Services;
 using EPiServer;
 using EPiServer.Events.Providers;
 using Microsoft.Extensions.Logging;

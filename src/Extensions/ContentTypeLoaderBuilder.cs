@@ -4,9 +4,7 @@
  */
 using IxteMex.Optimizely.Search.Interfaces;
 using IxteMex.Optimizely.Search.Models;
-using EPiServer;
 using EPiServer.Core;
-using EPiServer.Logging;
 using System;
 using System.Collections.Generic;
 

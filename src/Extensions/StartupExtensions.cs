@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using IxteMex.Optimizely.Search.Controllers;
 using IxteMex.Optimizely.Search.EventProviders;
 using IxteMex.Optimizely.Search.Interfaces;
 using IxteMex.Optimizely.Search.Models;

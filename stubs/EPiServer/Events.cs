@@ -3,7 +3,6 @@
  * event providers and their registration. The host hands each message to every registered
  * EventProvider, as the CMS does when content changes.
  */
-using System;
 using System.Threading;
 using System.Threading.Tasks;
 using EPiServer.Events.Providers;
@@ -39,15 +38,5 @@ namespace EPiServer.Events.Providers
         }
 
         public virtual Task SendMessageAsync(EventMessage message, CancellationToken cancellationToken) => Task.CompletedTask;
-    }
-}
-
-namespace EPiServer.Logging
-{
-    /// <summary>
-    /// The CMS's logging namespace, imported by the library; nothing in it is called.
-    /// </summary>
-    internal static class LoggingNamespace
-    {
     }
 }
