@@ -135,12 +135,12 @@ namespace IxteMex.Optimizely.Search.Controllers
             if (!string.IsNullOrEmpty(accessToken))
             {
                 if (!_httpContextAccessor.HttpContext.Request.Headers
-                .ContainsKey("X-IxteMex-Access-Token"))
+                .ContainsKey(Constants.RequestHeaderAccessToken))
                 {
                     return (false, "Missing required access token");
                 }
 
-                var query = (string)_httpContextAccessor.HttpContext.Request.Headers["X-IxteMex-Access-Token"];
+                var query = (string)_httpContextAccessor.HttpContext.Request.Headers[Constants.RequestHeaderAccessToken];
 
                 if (query != accessToken)
                 {

@@ -21,7 +21,7 @@ namespace IxteMex.Optimizely.Search.EventProviders
         public BasicEventProvider(IContentLoader contentLoader, IOptionsMonitor<ModuleOptions> optionsMonitor,
             ICmsContentDataStore cmsContentDataStore, IPublishService publishService, ILogger<BasicEventProvider> logger)
         {
-            Name = "IxteMexBasicEventProvider";
+            Name = Constants.BasicEventProviderName;
 
             _contentLoader = contentLoader;
             _cmsContentDataStore = cmsContentDataStore;

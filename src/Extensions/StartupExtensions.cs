@@ -37,7 +37,7 @@ namespace IxteMex.Optimizely.Search.Extensions
             services.TryAddSingleton<ITokenPagingService, TokenPagingService>();
 
             services.TryAddSingleton<IPostConfigureOptions<ModuleOptions>, ModulePostConfigureOptions>();
-            services.AddOptions<ModuleOptions>().BindConfiguration("IxteMex").Configure(configureOptions);
+            services.AddOptions<ModuleOptions>().BindConfiguration(Constants.RootConfigurationNodeName).Configure(configureOptions);
 
             return services;
         }

@@ -21,7 +21,7 @@ namespace IxteMex.Optimizely.Search.Models
 
         public LanguageOptions()
         {
-            Primary = "en";
+            Primary = Constants.LanguageDefaultPrimaryLanguageCode;
         }
 
         /// <summary>

@@ -39,10 +39,10 @@ namespace IxteMex.Optimizely.Search.Models
             EventProvider = new Dictionary<string, Guid>();
             Language = new LanguageOptions();
             
-            DatabaseConnectionStringName = "EPiServerDB";
+            DatabaseConnectionStringName = Constants.DefaultDatabaseConnectionStringName;
             IngestionApiUrl = "https://ingestion.searchvendor.example";
             SearchApiUrl = "https://api.searchvendor.example";
-            ContentApiPath = "api/content";
+            ContentApiPath = Constants.DefaultContentApiPath;
         }
 
         /// <summary>

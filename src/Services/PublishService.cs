@@ -30,9 +30,9 @@ namespace IxteMex.Optimizely.Search.Services
             var options = optionsMonitor.CurrentValue;
 
             _httpClient.BaseAddress = new Uri($"{options.IngestionApiUrl}/publish/v1/ledger/{options.LedgerId}/");
-            _httpClient.DefaultRequestHeaders.Add("SubscriptionId", options.SubscriptionId.ToString());
-            _httpClient.DefaultRequestHeaders.Add("ApiKey", options.ServerApiKey.ToString());
-            _httpClient.DefaultRequestHeaders.Add("User-Agent", "IxteMexBasicEventProvider");
+            _httpClient.DefaultRequestHeaders.Add(Constants.RequestHeaderSubscriptionId, options.SubscriptionId.ToString());
+            _httpClient.DefaultRequestHeaders.Add(Constants.RequestHeaderApiKey, options.ServerApiKey.ToString());
+            _httpClient.DefaultRequestHeaders.Add("User-Agent", Constants.BasicEventProviderName);
         }
 
         public async Task<PublishServiceResponse> PublishAsync(Guid jobId, object data)
