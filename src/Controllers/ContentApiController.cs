@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using IxteMex.Optimizely.Search.Interfaces;
@@ -43,7 +45,7 @@ namespace IxteMex.Optimizely.Search.Controllers
 
             var moduleOptions = _moduleOptionsMonitor.CurrentValue;
 
-            response.Data = new System.Collections.Generic.Dictionary<string, string[]>
+            response.Data = new Dictionary<string, string[]>
             {
                 { "types", moduleOptions.ListConfiguredContentTypeLoaderNames().ToArray() },
                 { "languages", moduleOptions.Language.DistinctSupported().ToArray() }
@@ -80,35 +82,35 @@ namespace IxteMex.Optimizely.Search.Controllers
 
             if (!string.IsNullOrEmpty(token))
             {
-                var t = _tokenPagingService.ParseToken(token);
+                var tokenParseResult = _tokenPagingService.ParseToken(token);
 
-                if (!t.Success)
+                if (!tokenParseResult.Success)
                 {
                     response.AddError("Invalid token provided");
                     return BadRequest(response);
                 }
 
-                offset = t.Offset;
-                limit = t.Limit;
+                offset = tokenParseResult.Offset;
+                limit = tokenParseResult.Limit;
             }
 
-            var culture = options.Language.DistinctSupportedCultures();
+            var cultures = options.Language.DistinctSupportedCultures();
             var contentSummaries = await _cmsContentDataStore.QueryContentTypeAsync(matchingTypeLoader.TypeName, offset, limit);
 
-            var output = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
+            var output = new List<Dictionary<string, object>>();
 
             foreach (var contentSummary in contentSummaries)
             {
                 try
                 {
-                    var content = matchingTypeLoader.LoadContent(contentSummary, _contentLoader, culture);
+                    var content = matchingTypeLoader.LoadContent(contentSummary, _contentLoader, cultures);
 
                     if (content != null)
                         output.Add(content);
                     else
                         response.AddError($"No content returned from {matchingTypeLoader.TypeName} ContentTypeLoader for {contentSummary.IdGuid}");
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     response.AddError(contentSummary.IdGuid, ex);
                 }
@@ -140,9 +142,9 @@ namespace IxteMex.Optimizely.Search.Controllers
                     return (false, "Missing required access token");
                 }
 
-                var query = (string)_httpContextAccessor.HttpContext.Request.Headers[Constants.RequestHeaderAccessToken];
+                var requestAccessToken = (string)_httpContextAccessor.HttpContext.Request.Headers[Constants.RequestHeaderAccessToken];
 
-                if (query != accessToken)
+                if (requestAccessToken != accessToken)
                 {
                     return (false, "Invalid access token");
                 }

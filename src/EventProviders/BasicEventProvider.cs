@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using IxteMex.Optimizely.Search.Interfaces;
 using IxteMex.Optimizely.Search.Models;
 using EPiServer;
+using EPiServer.Events;
 using EPiServer.Events.Providers;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -30,7 +31,7 @@ namespace IxteMex.Optimizely.Search.EventProviders
             _logger = logger;
         }
 
-        public override async Task SendMessageAsync(EPiServer.Events.EventMessage message,
+        public override async Task SendMessageAsync(EventMessage message,
             CancellationToken cancellationToken)
         {
             try
@@ -44,13 +45,13 @@ namespace IxteMex.Optimizely.Search.EventProviders
                     if (contentSummary == null)
                         return;
 
-                    var ctl = options.GetContentTypeLoader(contentSummary.ContentTypeName);
+                    var contentTypeLoader = options.GetContentTypeLoader(contentSummary.ContentTypeName);
 
-                    if (ctl == null || !options.EventProvider.ContainsKey(contentSummary.ContentTypeName) ||
+                    if (contentTypeLoader == null || !options.EventProvider.ContainsKey(contentSummary.ContentTypeName) ||
                         options.EventProvider[contentSummary.ContentTypeName] == Guid.Empty)
                         return;
 
-                    var content = ctl.LoadContent(contentSummary, _contentLoader,
+                    var content = contentTypeLoader.LoadContent(contentSummary, _contentLoader,
                         options.Language.DistinctSupportedCultures());
 
                     var response =
@@ -77,7 +78,7 @@ namespace IxteMex.Optimizely.Search.EventProviders
             }
         }
 
-        public override void SendMessage(EPiServer.Events.EventMessage message)
+        public override void SendMessage(EventMessage message)
         {
             SendMessageAsync(message, CancellationToken.None).GetAwaiter().GetResult();
         }

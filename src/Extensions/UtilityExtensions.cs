@@ -13,7 +13,7 @@ namespace IxteMex.Optimizely.Search.Extensions
         public static IEnumerable<CultureInfo> FilterTo(this IEnumerable<CultureInfo> cultureInfos,
             string[] languageCodes)
         {
-            var matched = cultureInfos.Join(languageCodes, sl => sl.Name, lc => lc, (sl, lc) => sl);
+            var matched = cultureInfos.Join(languageCodes, culture => culture.Name, languageCode => languageCode, (culture, languageCode) => culture);
 
             return matched;
         }
@@ -42,9 +42,9 @@ namespace IxteMex.Optimizely.Search.Extensions
 
         public static async Task<T> ReadJsonAsync<T>(this HttpContent content)
         {
-            var contentBytes = await content.ReadAsStreamAsync();
+            var contentStream = await content.ReadAsStreamAsync();
 
-            return await JsonSerializer.DeserializeAsync<T>(contentBytes);
+            return await JsonSerializer.DeserializeAsync<T>(contentStream);
         }
     }
 }
