@@ -13,9 +13,8 @@ namespace IxteMex.Optimizely.Search.Extensions
         public static IEnumerable<CultureInfo> FilterTo(this IEnumerable<CultureInfo> cultureInfos,
             string[] languageCodes)
         {
-            var matched = cultureInfos.Join(languageCodes, culture => culture.Name, languageCode => languageCode, (culture, languageCode) => culture);
-
-            return matched;
+            return cultureInfos.Join(languageCodes, culture => culture.Name, languageCode => languageCode,
+                (culture, languageCode) => culture);
         }
 
         public static KeyValuePair<string, object>? ToBasicKeyValuePair(this PropertyData prop, string suffix = "")

@@ -96,7 +96,7 @@ namespace IxteMex.Optimizely.Search.Models
                 try
                 {
                     // Only checks that the URL parses; the Uri instance is discarded.
-                    var ingestionApiUri = new Uri(options.IngestionApiUrl, UriKind.Absolute);
+                    _ = new Uri(options.IngestionApiUrl, UriKind.Absolute);
                 }
                 catch (UriFormatException ex)
                 {

@@ -80,9 +80,7 @@ namespace IxteMex.Optimizely.Search.Services
                     // A failed status gives null rather than a parsed body.
                     if (!response.IsSuccessStatusCode) return null;
 
-                    var publishOperationApiResponse = await response.Content.ReadJsonAsync<PublishDocumentUpdateResponse>();
-
-                    return publishOperationApiResponse;
+                    return await response.Content.ReadJsonAsync<PublishDocumentUpdateResponse>();
                 }
             }
         }
