@@ -1,5 +1,5 @@
 /*
- * Job 8: CmsContentDataStore as AddIxteMexContentServices registers it, against the SQL Server
+ * CmsContentDataStore as AddIxteMexContentServices registers it, against the SQL Server
  * replacement seeded with the CMS schema and a short script.
  */
 using System;

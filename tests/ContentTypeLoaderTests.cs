@@ -1,5 +1,5 @@
 /*
- * Job 5: one item loaded in all supported and published languages by a loader that
+ * One item loaded in all supported and published languages by a loader that
  * ContentTypeLoaderBuilder.Add<T> makes, from an IContentLoader test double.
  */
 using System;

@@ -1,7 +1,7 @@
 /*
- * Jobs 1, 2, 3, 4 and 6 through the example host's own Program, with the SQL Server replacement
- * (seeded with the CMS schema and the example's content) and the ingestion API replacement started
- * on free ports.
+ * Registration, the content API and the event provider through the example host's own Program,
+ * with the SQL Server replacement (seeded with the CMS schema and the example's content) and the
+ * ingestion API replacement started on free ports.
  */
 using System;
 using System.Collections.Concurrent;

@@ -1,5 +1,5 @@
 /*
- * Job 7: PublishService as AddIxteMexEventProvider registers it, against the ingestion API
+ * PublishService as AddIxteMexEventProvider registers it, against the ingestion API
  * replacement started on a free port.
  */
 using System;

@@ -1,5 +1,5 @@
 /*
- * Job 9: paging tokens built and read by TokenPagingService.
+ * Paging tokens built and read by TokenPagingService.
  */
 using System;
 using System.Text;
