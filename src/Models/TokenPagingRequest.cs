@@ -2,7 +2,6 @@
  * Input to Construct; when SetSize, the current page's row count, equals Limit, a next link is
  * produced.
  */
-
 namespace IxteMex.Optimizely.Search.Models
 {
     public class TokenPagingRequest
